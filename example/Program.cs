@@ -59,8 +59,8 @@ public static class Program
             case "set": Set(w[1], w[2]); break;
             case "seat": Host.Seat = int.Parse(w[1]); break;
             case "walk": Host.Vehicle = null; break;
-            case "down": Host.Key((Keys)Enum.Parse(typeof(Keys), w[1], true), true); break;
-            case "up": Host.Key((Keys)Enum.Parse(typeof(Keys), w[1], true), false); break;
+            case "down":
+            case "up": Host.Key((Keys)Enum.Parse(typeof(Keys), w[1], true), w[0] == "down"); break;
             case "wait": Host.Run(int.Parse(w[1])); break;
             default: throw new FormatException();
         }
