@@ -809,10 +809,20 @@ public class TurboPopMod : Script
             // Below MinSpeed no boost is given at all.
             if (cur < _nitroMin) return;
 
+            // That speed has no sign: a reversing car, whose forward speed is below 0, gets no
+            // boost rather than being set going forward.
+            unchecked
+            {
+                InputArgument[] a = new InputArgument[2];
+                a[0] = vehHandle;
+                a[1] = true;
+                if (Function.Call<Vector3>((Hash)(-7310063430528173299L), a).Y < 0f) return;
+            }
+
             // Example: 50 + 3.5 gives 53.5, while 118 + 3.5 is capped at the default MaxSpeed of
-            // 120.
+            // 120. A car already past MaxSpeed keeps its speed.
             float target = cur + _nitroAdd;
-            if (target > _nitroMax) target = _nitroMax;
+            if (target > _nitroMax) target = Math.Max(_nitroMax, cur);
 
             unchecked
             {

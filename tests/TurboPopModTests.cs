@@ -258,7 +258,12 @@ public class TurboPopModTests
         Host.Run(200);
         Press();
         Assert.Equal(120f, v.Speed);
-        Assert.Equal(3, Host.Sounds.Count);
+        // Reversing at 20 m/s, the pop gives no boost.
+        v.Speed = -20f;
+        Host.Run(200);
+        Press();
+        Assert.Equal(-20f, v.Speed);
+        Assert.Equal(4, Host.Sounds.Count);
 
         Start("[Nitro]\nGroundOnly=false");
         v = Car();

@@ -14,6 +14,9 @@ namespace GTA
         public int Handle;
         public int Model;
         public int Class;
+        /// <summary>
+        /// Forward speed, below 0 when reversing.
+        /// </summary>
         public float Speed;
         public bool Turbo;
         public bool Dead;
@@ -204,8 +207,10 @@ namespace GTA
                     return Offset(Find(a), Find(a).Bones.Values[(int)a[1].Value]);
                 case 0x1899F328B0E12848: // GET_OFFSET_FROM_ENTITY_IN_WORLD_COORDS
                     return Offset(Find(a), new Vector3((float)a[1].Value, (float)a[2].Value, (float)a[3].Value));
-                case 0xD5037BA82E12416F: // GET_ENTITY_SPEED
-                    return Find(a).Speed;
+                case 0xD5037BA82E12416F: // GET_ENTITY_SPEED, which has no sign
+                    return System.Math.Abs(Find(a).Speed);
+                case 0x9A8D700A51CB7B0D: // GET_ENTITY_SPEED_VECTOR; facing north, relative is the same
+                    return new Vector3(0f, Find(a).Speed, 0f);
                 case 0xAB54A438726D25D5: // SET_VEHICLE_FORWARD_SPEED
                     Find(a).Speed = (float)a[1].Value;
                     return null;
