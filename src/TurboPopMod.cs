@@ -430,8 +430,8 @@ public class TurboPopMod : Script
                 {
                     InputArgument[] a = new InputArgument[1];
                     a[0] = vehHandle;
-                    bool exp = Function.Call<bool>((Hash)(2941975181394786827L), a);
-                    if (exp) return false;
+                    bool onFire = Function.Call<bool>((Hash)(2941975181394786827L), a);
+                    if (onFire) return false;
                 }
             }
             catch { }
@@ -442,9 +442,9 @@ public class TurboPopMod : Script
                 {
                     InputArgument[] a = new InputArgument[1];
                     a[0] = vehHandle;
-                    float ebh = Function.Call<float>((Hash)(-4297239183620527432L), a);
+                    float engineHealth = Function.Call<float>((Hash)(-4297239183620527432L), a);
                     // A value of zero or below refuses the pop.
-                    if (ebh <= 0f) return false;
+                    if (engineHealth <= 0f) return false;
                 }
             }
             catch { }
@@ -455,8 +455,8 @@ public class TurboPopMod : Script
                 {
                     InputArgument[] a = new InputArgument[1];
                     a[0] = vehHandle;
-                    float eh = Function.Call<float>((Hash)(-976977109682221294L), a);
-                    if (eh <= 0f) return false;
+                    float bodyHealth = Function.Call<float>((Hash)(-976977109682221294L), a);
+                    if (bodyHealth <= 0f) return false;
                 }
             }
             catch { }
@@ -467,20 +467,20 @@ public class TurboPopMod : Script
                 {
                     InputArgument[] a = new InputArgument[1];
                     a[0] = vehHandle;
-                    bool inWater = Function.Call<bool>((Hash)(2142966313329761649L), a);
+                    bool upsideDown = Function.Call<bool>((Hash)(2142966313329761649L), a);
+                    if (upsideDown) return false;
+                }
+            }
+            catch { }
+
+            try
+            {
+                unchecked
+                {
+                    InputArgument[] a = new InputArgument[1];
+                    a[0] = vehHandle;
+                    bool inWater = Function.Call<bool>((Hash)(-3481105658394098269L), a);
                     if (inWater) return false;
-                }
-            }
-            catch { }
-
-            try
-            {
-                unchecked
-                {
-                    InputArgument[] a = new InputArgument[1];
-                    a[0] = vehHandle;
-                    bool sub = Function.Call<bool>((Hash)(-3481105658394098269L), a);
-                    if (sub) return false;
                 }
             }
             catch { }
@@ -780,8 +780,8 @@ public class TurboPopMod : Script
                         a[0] = vehHandle;
                         // This check runs only with GroundOnly set. If it throws, the boost goes
                         // ahead.
-                        bool falling = Function.Call<bool>((Hash)(-8615887549129162570L), a);
-                        if (falling) return;
+                        bool inAir = Function.Call<bool>((Hash)(-8615887549129162570L), a);
+                        if (inAir) return;
                     }
                 }
                 catch { }
@@ -793,8 +793,8 @@ public class TurboPopMod : Script
                 {
                     InputArgument[] a = new InputArgument[1];
                     a[0] = vehHandle;
-                    bool inWater = Function.Call<bool>((Hash)(2142966313329761649L), a);
-                    if (inWater) return;
+                    bool upsideDown = Function.Call<bool>((Hash)(2142966313329761649L), a);
+                    if (upsideDown) return;
                 }
             }
             catch { }
