@@ -242,10 +242,9 @@ public class TurboPopMod : Script
             {
                 try
                 {
-                    float ft = Game.LastFrameTime;
                     // Scaling by frame time makes CoolRate a per-second amount whatever the frame
                     // rate. At 10 per second, one pop's 8 heat is gone in 0.8 s.
-                    _heat = _heat - (_heatCool * ft);
+                    _heat = _heat - (_heatCool * Game.LastFrameTime);
                     if (_heat < 0f) _heat = 0f;
                 }
                 catch { }
@@ -667,8 +666,7 @@ public class TurboPopMod : Script
         if (!_fxReady) return;
 
         List<Vector3> pts = GetExhaustPositions(vehHandle);
-        int i;
-        for (i = 0; i < pts.Count; i++)
+        for (int i = 0; i < pts.Count; i++)
         {
             try
             {
@@ -704,10 +702,9 @@ public class TurboPopMod : Script
 
         // Up to seven bone names are tried, and at most three points are kept.
         string[] names = new string[] { "exhaust", "exhaust_1", "exhaust_2", "exhaust_3", "exhaust_4", "exhaust_5", "exhaust_6" };
-        int ni;
         try
         {
-            for (ni = 0; ni < names.Length; ni++)
+            for (int ni = 0; ni < names.Length; ni++)
             {
                 try
                 {
